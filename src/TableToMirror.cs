@@ -328,10 +328,8 @@ namespace MirrorManager
                         if (destinationTable.Columns.Contains(sourceCol.Name))
                         {
                             Column destCol = destinationTable.Columns[sourceCol.Name];
-                            // The || short-circuits once structureChanged is true, so later
-                            // existing columns are no longer passed to MirrorColumnInformation and
-                            // their differences are not copied in this run.
-                            structureChanged = structureChanged || MirrorColumnInformation(sourceCol, destCol, false);
+                            // Called first, so every existing column's differences are copied.
+                            structureChanged = MirrorColumnInformation(sourceCol, destCol, false) || structureChanged;
                         }
                         else
                         {
@@ -459,9 +457,8 @@ namespace MirrorManager
             partManager.ClearPartition(false);
             targetConnection.Disconnect();
 
-            // The status row is keyed by dateToLoad, not by date. During retention cleanup this
-            // marks the day being loaded, not the day being removed.
-            destinationDatabaseConnection.Logger.UpdateStatus(String.Format("{0}.{1}", destinationSchemaName, destinationTableName), dateToLoad, "DELETED", false);
+            // The status row is keyed by date, the day whose partition was emptied.
+            destinationDatabaseConnection.Logger.UpdateStatus(String.Format("{0}.{1}", destinationSchemaName, destinationTableName), date, "DELETED", false);
         }
 
         /// <summary>
