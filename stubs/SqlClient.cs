@@ -65,6 +65,9 @@ namespace System.Data.SqlClient
             foreach (string schema in new[] { "dbo", "sys" }.Union(Schemas(folder), StringComparer.OrdinalIgnoreCase))
             {
                 Command("ATTACH DATABASE @p0 AS [" + schema + "]", Path.Combine(folder, schema + ".db")).ExecuteNonQuery();
+                // Write-ahead logging lets a reader of a table stay open while another connection
+                // writes to the same file, as with a source and destination in one database.
+                Command("PRAGMA [" + schema + "].journal_mode = WAL").ExecuteNonQuery();
             }
             if (newCatalog)
             {

@@ -13,7 +13,7 @@ namespace MirrorManager.Tests
 {
     /// <summary>
     /// Runs the program on a configuration and source tables made in a temporary folder that stands
-    /// for the server, with databases Sales (source) and Warehouse (destination).
+    /// for the server, mirroring each table of database Sales into one named <table>Copy beside it.
     /// </summary>
     public class ProgramTests : IDisposable
     {
@@ -22,7 +22,6 @@ namespace MirrorManager.Tests
         public ProgramTests()
         {
             Directory.CreateDirectory(Path.Combine(server, "Sales"));
-            Directory.CreateDirectory(Path.Combine(server, "Warehouse"));
         }
 
         public void Dispose()
@@ -32,7 +31,7 @@ namespace MirrorManager.Tests
 
         private static string Table(string name, bool autoUpdateStructure = false)
         {
-            return String.Format("<Table SourceDatabase=\"Source\" SourceSchemaName=\"dbo\" SourceTableName=\"{0}\" DestDatabase=\"Destination\" DestSchemaName=\"dbo\" DestTableName=\"{0}\" PartitionColumnName=\"Day\" PeriodConfiguration=\"Default\" AutoUpdateStructure=\"{1}\" />",
+            return String.Format("<Table SourceDatabase=\"Source\" SourceSchemaName=\"dbo\" SourceTableName=\"{0}\" DestDatabase=\"Destination\" DestSchemaName=\"dbo\" DestTableName=\"{0}Copy\" PartitionColumnName=\"Day\" PeriodConfiguration=\"Default\" AutoUpdateStructure=\"{1}\" />",
                 name, autoUpdateStructure.ToString().ToLower());
         }
 
@@ -43,7 +42,7 @@ namespace MirrorManager.Tests
             string configuration = Path.Combine(server, "configuration.xml");
             File.WriteAllText(configuration, String.Format(
                 "<Configuration MaxNumberOfThreads=\"32\" TestMode=\"{0}\"><Databases>" +
-                "<Database Name=\"Source\" Server=\"{1}\" Database=\"Sales\" /><Database Name=\"Destination\" Server=\"{1}\" Database=\"Warehouse\" />" +
+                "<Database Name=\"Source\" Server=\"{1}\" Database=\"Sales\" /><Database Name=\"Destination\" Server=\"{1}\" Database=\"Sales\" />" +
                 "</Databases><Tables>{2}</Tables><PeriodsToRetain><PeriodToRetain Name=\"Default\" /></PeriodsToRetain></Configuration>",
                 testMode.ToString().ToLower(), server, tables));
             return (int)typeof(TableToMirror).Assembly.EntryPoint.Invoke(null, new object[] { new[] { configuration }.Concat(date).ToArray() });
@@ -80,17 +79,17 @@ namespace MirrorManager.Tests
                 Assert.Equal(0, Run(tables, false, day));
 
             Assert.Equal(new[] { "20240301|1|10.5", "20240301|2|20", "20240301|3|30.25", "20240302|1|10.5", "20240302|2|20", "20240302|3|30.25" },
-                Sql("Warehouse/dbo.db", "SELECT Day, Id, Amount FROM Orders ORDER BY Day, Id"));
+                Sql("Sales/dbo.db", "SELECT Day, Id, Amount FROM OrdersCopy ORDER BY Day, Id"));
             Assert.Equal(new[] { "20240301|7|Ada", "20240301|8|Grace", "20240302|7|Ada", "20240302|8|Grace" },
-                Sql("Warehouse/dbo.db", "SELECT Day, Id, Name FROM Customers ORDER BY Day, Id"));
-            Assert.Equal(new[] { "dbo.Customers|20240301|LOADED|1", "dbo.Customers|20240302|LOADED|1", "dbo.Orders|20240301|LOADED|1", "dbo.Orders|20240302|LOADED|1" },
-                Sql("Warehouse/Mirror.db", "SELECT TableName, PartitionKey, Status, IsAvailable FROM PartitionStatus ORDER BY TableName, PartitionKey"));
+                Sql("Sales/dbo.db", "SELECT Day, Id, Name FROM CustomersCopy ORDER BY Day, Id"));
+            Assert.Equal(new[] { "dbo.CustomersCopy|20240301|LOADED|1", "dbo.CustomersCopy|20240302|LOADED|1", "dbo.OrdersCopy|20240301|LOADED|1", "dbo.OrdersCopy|20240302|LOADED|1" },
+                Sql("Sales/Mirror.db", "SELECT TableName, PartitionKey, Status, IsAvailable FROM PartitionStatus ORDER BY TableName, PartitionKey"));
 
             // Every count of the PeriodToRetain is 1, so loading 20240303 removes 20240301.
             Assert.Equal(0, Run(Table("Orders"), false, "20240303"));
-            Assert.Equal(new[] { "20240302|3", "20240303|3" }, Sql("Warehouse/dbo.db", "SELECT Day, count(*) FROM Orders GROUP BY Day ORDER BY Day"));
+            Assert.Equal(new[] { "20240302|3", "20240303|3" }, Sql("Sales/dbo.db", "SELECT Day, count(*) FROM OrdersCopy GROUP BY Day ORDER BY Day"));
             Assert.Equal(new[] { "20240301|DELETED|0", "20240302|LOADED|1", "20240303|LOADED|1" },
-                Sql("Warehouse/Mirror.db", "SELECT PartitionKey, Status, IsAvailable FROM PartitionStatus WHERE TableName = 'dbo.Orders' ORDER BY PartitionKey"));
+                Sql("Sales/Mirror.db", "SELECT PartitionKey, Status, IsAvailable FROM PartitionStatus WHERE TableName = 'dbo.OrdersCopy' ORDER BY PartitionKey"));
         }
 
         [Fact]
@@ -103,7 +102,7 @@ namespace MirrorManager.Tests
             Assert.Equal(0, Run(Table("Orders", true), false, "20240302"));
 
             Assert.Equal(new[] { "20240301|1|", "20240301|2|", "20240302|1|new", "20240302|2|" },
-                Sql("Warehouse/dbo.db", "SELECT Day, Id, Note FROM Orders WHERE Id < 3 ORDER BY Day, Id"));
+                Sql("Sales/dbo.db", "SELECT Day, Id, Note FROM OrdersCopy WHERE Id < 3 ORDER BY Day, Id"));
         }
 
         [Fact]
@@ -113,7 +112,7 @@ namespace MirrorManager.Tests
 
             Assert.Equal(0, Run(Table("Orders"), true, "20240301"));
 
-            Assert.Equal(new[] { "1000" }, Sql("Warehouse/dbo.db", "SELECT count(*) FROM Orders"));
+            Assert.Equal(new[] { "1000" }, Sql("Sales/dbo.db", "SELECT count(*) FROM OrdersCopy"));
         }
 
         /// <summary>
@@ -146,7 +145,7 @@ namespace MirrorManager.Tests
 
             Assert.Equal(1, run.Item1);
             Assert.Contains("No table with name Missing exists in database Sales", run.Item2);
-            Assert.Equal(new[] { "3" }, Sql("Warehouse/dbo.db", "SELECT count(*) FROM Orders"));
+            Assert.Equal(new[] { "3" }, Sql("Sales/dbo.db", "SELECT count(*) FROM OrdersCopy"));
         }
 
         [Fact]
@@ -168,7 +167,7 @@ namespace MirrorManager.Tests
 
             Assert.Equal(0, Run(Table("Orders")));
 
-            Assert.Equal(new[] { DateTime.Now.ToString("yyyyMMdd") + "|3" }, Sql("Warehouse/dbo.db", "SELECT Day, count(*) FROM Orders GROUP BY Day"));
+            Assert.Equal(new[] { DateTime.Now.ToString("yyyyMMdd") + "|3" }, Sql("Sales/dbo.db", "SELECT Day, count(*) FROM OrdersCopy GROUP BY Day"));
         }
     }
 }
