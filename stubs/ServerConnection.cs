@@ -35,7 +35,7 @@ namespace Microsoft.SqlServer.Management.Common
         /// </summary>
         internal string ConnectionStringFor(string database)
         {
-            DbConnectionStringBuilder builder = new DbConnectionStringBuilder { ConnectionString = ConnectionString ?? "Data source=" + ServerInstance };
+            DbConnectionStringBuilder builder = new DbConnectionStringBuilder { ConnectionString = ConnectionString };
             builder["Initial catalog"] = database;
             return builder.ConnectionString;
         }

@@ -34,14 +34,12 @@ namespace System.Data.SqlClient
         }
 
         /// <summary>
-        /// The database's folder, or the server's alone when the connection string names no catalog.
+        /// The database's folder: Initial catalog inside Data source.
         /// </summary>
         internal static string Folder(string connectionString)
         {
             DbConnectionStringBuilder builder = new DbConnectionStringBuilder { ConnectionString = connectionString };
-            object catalog;
-            string server = Convert.ToString(builder["Data source"]);
-            return builder.TryGetValue("Initial catalog", out catalog) ? Path.Combine(server, Convert.ToString(catalog)) : server;
+            return Path.Combine(Convert.ToString(builder["Data source"]), Convert.ToString(builder["Initial catalog"]));
         }
 
         /// <summary>
