@@ -34,8 +34,11 @@ namespace MirrorManager
             // of the executable.
             FileName = Path.GetFullPath(FileName);                        
             // ReadWrite sharing lets the file be read while another process holds it open for
-            // writing. This overload does not close the stream it opens.
-            return Load(new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            // writing. The stream is closed once read, or when reading throws.
+            using (FileStream input = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                return Load(input);
+            }
         }
         /// <summary>
         /// Deserialize an object from a stream

@@ -449,13 +449,19 @@ namespace MirrorManager
 
             ServerConnection targetConnection = DestinationDatabaseConnection.GetConnection();
             targetConnection.Connect();
-            PartitionManager partManager = new PartitionManager(targetConnection, destinationDatabaseConnection.Database.Name, destinationSchemaName, destinationTableName, stageTableName, date.ToString());
-            partManager.CreateStgTable();
-            partManager.CreateStgFkeys();
-            partManager.CreateStgChecks();
-            partManager.CreateStgIndexes(false);
-            partManager.ClearPartition(false);
-            targetConnection.Disconnect();
+            try
+            {
+                PartitionManager partManager = new PartitionManager(targetConnection, destinationDatabaseConnection.Database.Name, destinationSchemaName, destinationTableName, stageTableName, date.ToString());
+                partManager.CreateStgTable();
+                partManager.CreateStgFkeys();
+                partManager.CreateStgChecks();
+                partManager.CreateStgIndexes(false);
+                partManager.ClearPartition(false);
+            }
+            finally
+            {
+                targetConnection.Disconnect();
+            }
 
             // The status row is keyed by date, the day whose partition was emptied.
             destinationDatabaseConnection.Logger.UpdateStatus(String.Format("{0}.{1}", destinationSchemaName, destinationTableName), date, "DELETED", false);
@@ -472,12 +478,18 @@ namespace MirrorManager
 
             ServerConnection targetConnection = DestinationDatabaseConnection.GetConnection();
             targetConnection.Connect();
-            PartitionManager partManager = new PartitionManager(targetConnection, destinationDatabaseConnection.Database.Name, destinationSchemaName, destinationTableName, stageTableName, date.ToString());
-            partManager.CreateStgFkeys();
-            partManager.CreateStgChecks();
-            partManager.CreateStgIndexes(true);
-            partManager.SwitchInPartition(true);
-            targetConnection.Disconnect();
+            try
+            {
+                PartitionManager partManager = new PartitionManager(targetConnection, destinationDatabaseConnection.Database.Name, destinationSchemaName, destinationTableName, stageTableName, date.ToString());
+                partManager.CreateStgFkeys();
+                partManager.CreateStgChecks();
+                partManager.CreateStgIndexes(true);
+                partManager.SwitchInPartition(true);
+            }
+            finally
+            {
+                targetConnection.Disconnect();
+            }
         }
 
         private string CreatePartition(Int32 date)
@@ -486,16 +498,22 @@ namespace MirrorManager
 
             ServerConnection targetConnection = DestinationDatabaseConnection.GetConnection();
             targetConnection.Connect();
-            PartitionManager partManager = new PartitionManager(targetConnection, destinationDatabaseConnection.Database.Name, destinationSchemaName, destinationTableName, stageTableName, date.ToString());
-            partManager.CreateStgTable();
-            targetConnection.Disconnect();
+            try
+            {
+                PartitionManager partManager = new PartitionManager(targetConnection, destinationDatabaseConnection.Database.Name, destinationSchemaName, destinationTableName, stageTableName, date.ToString());
+                partManager.CreateStgTable();
+            }
+            finally
+            {
+                targetConnection.Disconnect();
+            }
 
             return stageTableName;
         }
 
         /// <summary>
-        /// Returns a reader on a connection that is opened here. The connection stays open after
-        /// the reader is read to the end. TestMode limits the read to 1000 rows.
+        /// Returns a reader on a connection that is opened here and closed with the reader. TestMode
+        /// limits the read to 1000 rows.
         /// </summary>
         public IDataReader GetReaderForSource(Int32 partitionValue, string[] columnsToMirror)
         {
@@ -509,9 +527,8 @@ namespace MirrorManager
             sb.AppendLine(String.Format("{0} AS {1}", partitionValue, PartitionColumnName));
             foreach (string c in columnsToMirror)
             {
-                // Column names are appended without brackets, so names that need quoting will
-                // break this query.
-                sb.AppendLine(" , " + c);
+                // Brackets let names that are reserved words or hold spaces be selected.
+                sb.AppendLine(" , [" + c.Replace("]", "]]") + "]");
             }
 
             sb.AppendLine(String.Format("FROM {0}.{1}", sourceTable.Schema, sourceTable.Name));
@@ -522,7 +539,7 @@ namespace MirrorManager
             command.Connection = liveConnection;
             liveConnection.Open();
 
-            return command.ExecuteReader();
+            return command.ExecuteReader(CommandBehavior.CloseConnection);
         }
 
         public SqlBulkCopy GetWriterForDestination(string[] columnsToMirror)
@@ -568,8 +585,15 @@ namespace MirrorManager
 
             // The copy runs outside the lock, so other tables can prepare while this one streams.
             // The partition for dateToLoad is already empty and has its boundary in place.
-            writer.WriteToServer(reader);
-            writer.Close();
+            try
+            {
+                writer.WriteToServer(reader);
+            }
+            finally
+            {
+                reader.Close();
+                writer.Close();
+            }
 
             SwitchInPartition(dateToLoad);
             destinationDatabaseConnection.Logger.UpdateStatus(String.Format("{0}.{1}", destinationSchemaName, destinationTableName), dateToLoad, "LOADED", true);

@@ -173,9 +173,9 @@ namespace System.Data.SqlClient
             return inner;
         }
 
-        public IDataReader ExecuteReader()
+        public IDataReader ExecuteReader(CommandBehavior behavior)
         {
-            return Bound().ExecuteReader();
+            return Bound().ExecuteReader(behavior);
         }
 
         public object ExecuteScalar()

@@ -73,7 +73,7 @@ namespace MirrorManager.Tests
         [Fact]
         public void MirrorsTwoTablesForADayReloadsItOnRerunAndDropsWhatRetentionNoLongerKeeps()
         {
-            Sql("Sales/dbo.db", Orders + "CREATE TABLE Customers (Id int, Name varchar(50)); INSERT INTO Customers VALUES (7, 'Ada'), (8, 'Grace');");
+            Sql("Sales/dbo.db", Orders + "CREATE TABLE Customers (Id int, [Full Name] varchar(50)); INSERT INTO Customers VALUES (7, 'Ada'), (8, 'Grace');");
             string tables = Table("Orders") + Table("Customers");
             foreach (string day in new[] { "20240301", "20240302", "20240301" })
                 Assert.Equal(0, Run(tables, false, day));
@@ -81,9 +81,11 @@ namespace MirrorManager.Tests
             Assert.Equal(new[] { "20240301|1|10.5", "20240301|2|20", "20240301|3|30.25", "20240302|1|10.5", "20240302|2|20", "20240302|3|30.25" },
                 Sql("Sales/dbo.db", "SELECT Day, Id, Amount FROM OrdersCopy ORDER BY Day, Id"));
             Assert.Equal(new[] { "20240301|7|Ada", "20240301|8|Grace", "20240302|7|Ada", "20240302|8|Grace" },
-                Sql("Sales/dbo.db", "SELECT Day, Id, Name FROM CustomersCopy ORDER BY Day, Id"));
+                Sql("Sales/dbo.db", "SELECT Day, Id, [Full Name] FROM CustomersCopy ORDER BY Day, Id"));
             Assert.Equal(new[] { "dbo.CustomersCopy|20240301|LOADED|1", "dbo.CustomersCopy|20240302|LOADED|1", "dbo.OrdersCopy|20240301|LOADED|1", "dbo.OrdersCopy|20240302|LOADED|1" },
                 Sql("Sales/Mirror.db", "SELECT TableName, PartitionKey, Status, IsAvailable FROM PartitionStatus ORDER BY TableName, PartitionKey"));
+            // Write-ahead logging can only be left once no connection of the runs holds the file.
+            Assert.Equal(new[] { "delete" }, Sql("Sales/dbo.db", "PRAGMA journal_mode = DELETE"));
 
             // Every count of the PeriodToRetain is 1, so loading 20240303 removes 20240301.
             Assert.Equal(0, Run(Table("Orders"), false, "20240303"));
