@@ -62,7 +62,7 @@ namespace PartitionManagement
             {
                 foreach (object[] index in c.Rows("SELECT name, \"unique\" FROM pragma_index_list(@p0, @p1) WHERE origin = 'c'", partitionTable, schema))
                 {
-                    string columns = String.Join(", ", c.Rows("SELECT name FROM pragma_index_info(@p0, @p1) ORDER BY seqno", index[0], schema).Select(r => "[" + r[0] + "]"));
+                    string columns = SqlConnection.Names(c.Column<string>("SELECT name FROM pragma_index_info(@p0, @p1) ORDER BY seqno", index[0], schema));
                     c.Command(String.Format("CREATE {0}INDEX [{1}].[{2}_{3}] ON [{2}] ({4})", (long)index[1] == 1 ? "UNIQUE " : "", schema, stagingTable, index[0], columns)).ExecuteNonQuery();
                 }
                 return 0;
@@ -117,7 +117,7 @@ namespace PartitionManagement
 
         private void Move(SqlConnection c, string inPartition, object[] bounds, string from, string to, bool keepStaging)
         {
-            string columns = String.Join(", ", c.Rows("SELECT name FROM pragma_table_info(@p0, @p1)", partitionTable, schema).Select(r => "[" + r[0] + "]"));
+            string columns = SqlConnection.Names(c.Column<string>("SELECT name FROM pragma_table_info(@p0, @p1)", partitionTable, schema));
             c.Command(String.Format("INSERT INTO [{0}].[{1}] ({3}) SELECT {3} FROM [{0}].[{2}] WHERE {4}; DELETE FROM [{0}].[{2}] WHERE {4}", schema, to, from, columns, inPartition), bounds).ExecuteNonQuery();
             if (!keepStaging)
                 c.Command(String.Format("DROP TABLE [{0}].[{1}]", schema, stagingTable)).ExecuteNonQuery();

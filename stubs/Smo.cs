@@ -234,11 +234,6 @@ namespace Microsoft.SqlServer.Management.Smo
             get { return String.Format("[{0}].[{1}]", Schema, Name); }
         }
 
-        private static string Names(IEnumerable<string> names)
-        {
-            return String.Join(", ", names.Select(n => "[" + n + "]"));
-        }
-
         /// <summary>
         /// Creates the table with its primary key, then its other indexes, and records the scheme and
         /// column it is partitioned on.
@@ -247,12 +242,12 @@ namespace Microsoft.SqlServer.Management.Smo
         {
             IEnumerable<string> definitions = Columns.Select(c => c.Definition).Concat(Indexes
                 .Where(i => i.IndexKeyType == IndexKeyType.DriPrimaryKey)
-                .Select(i => "PRIMARY KEY (" + Names(i.IndexedColumns.Select(c => c.Name)) + ")"));
+                .Select(i => "PRIMARY KEY (" + SqlConnection.Names(i.IndexedColumns.Select(c => c.Name)) + ")"));
             database.Run(c =>
             {
                 c.Command(String.Format("CREATE TABLE {0} ({1})", FullName, String.Join(", ", definitions))).ExecuteNonQuery();
                 foreach (Index index in Indexes.Where(i => i.IndexKeyType != IndexKeyType.DriPrimaryKey))
-                    c.Command(String.Format("CREATE INDEX [{0}].[{1}] ON [{2}] ({3})", Schema, index.Name, Name, Names(index.IndexedColumns.Select(i => i.Name)))).ExecuteNonQuery();
+                    c.Command(String.Format("CREATE INDEX [{0}].[{1}] ON [{2}] ({3})", Schema, index.Name, Name, SqlConnection.Names(index.IndexedColumns.Select(i => i.Name)))).ExecuteNonQuery();
                 if (PartitionScheme != null)
                     c.Command("INSERT INTO sys.partitioned_tables (schema_name, table_name, scheme_name, column_name) VALUES (@p0, @p1, @p2, @p3)",
                         Schema, Name, PartitionScheme, PartitionSchemeParameters[0].Name).ExecuteNonQuery();

@@ -96,6 +96,14 @@ namespace System.Data.SqlClient
         }
 
         /// <summary>
+        /// The names bracketed and joined by commas, as in a column list.
+        /// </summary>
+        internal static string Names(IEnumerable<string> names)
+        {
+            return String.Join(", ", names.Select(n => "[" + n + "]"));
+        }
+
+        /// <summary>
         /// Every row the query returns.
         /// </summary>
         internal List<object[]> Rows(string sql, params object[] values)
@@ -230,7 +238,7 @@ namespace System.Data.SqlClient
             {
                 SqliteCommand insert = connection.Command(String.Format("INSERT INTO {0} ({1}) VALUES ({2})",
                     DestinationTableName,
-                    String.Join(", ", ColumnMappings.Select(m => "[" + m.Value + "]")),
+                    SqlConnection.Names(ColumnMappings.Select(m => m.Value)),
                     String.Join(", ", ColumnMappings.Select((m, i) => "@p" + i))), new object[ColumnMappings.Count]);
                 int[] ordinals = ColumnMappings.Select(m => reader.GetOrdinal(m.Key)).ToArray();
                 while (reader.Read())
