@@ -42,9 +42,8 @@ namespace MirrorManager
                 //Set the date to mirror
                 table.DateToLoad = DateToMirror;
 
-                ThreadParameter threadLaunch;
                 //Actually create the thread
-                threadLaunch = new ThreadParameter(table);
+                ThreadParameter threadLaunch = new ThreadParameter(table);
                 // Only tasks the pool accepted are added to the wait list; a table that could not
                 // be queued is logged but does not set the exit code.
                 if (ThreadPool.QueueUserWorkItem(new WaitCallback(PerformMirroring), threadLaunch))
@@ -60,9 +59,8 @@ namespace MirrorManager
             Boolean anyException = false;
             // Waits on each table in queue order, so the report is printed only after every queued
             // table has finished, whatever order they complete in.
-            foreach (ThreadParameter th in threads)
+            foreach (ThreadParameter threadLaunch in threads)
             {
-                ThreadParameter threadLaunch = th;
                 // Returns because the worker always signals in its finally block; the error is
                 // read only after this wait has seen the signal.
                 threadLaunch.finished.WaitOne();
