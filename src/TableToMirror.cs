@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using System.Data.SqlClient;
-using System.Linq.Expressions;
 using PartitionManagement;
 
 using Microsoft.SqlServer.Management.Common;
@@ -391,7 +390,7 @@ namespace MirrorManager
         {
             lock (destinationDatabaseConnection)
             {
-                Int32[] partitionValues = (Int32[])destinationPartitionFunction.RangeValues.Select(day => (Int32)day).ToArray();
+                Int32[] partitionValues = destinationPartitionFunction.RangeValues.Select(day => (Int32)day).ToArray();
                 List<int> datesToRemove = periodsToRetain.DatesToRemove(partitionValues);
 
                 if (partitionValues.Contains(partitionValue))
@@ -417,7 +416,7 @@ namespace MirrorManager
                 // Refreshed so the boundary list re-read below reflects the merges.
                 destinationPartitionFunction.Refresh();
 
-                partitionValues = (Int32[])destinationPartitionFunction.RangeValues.Select(day => (Int32)day).ToArray();
+                partitionValues = destinationPartitionFunction.RangeValues.Select(day => (Int32)day).ToArray();
 
                 if (!partitionValues.Contains(partitionValue))
                 {
@@ -544,9 +543,8 @@ namespace MirrorManager
 
         public SqlBulkCopy GetWriterForDestination(string[] columnsToMirror)
         {
-            string ConnString = destinationDatabaseConnection.connectionString();
             // TableLock applies to the staging table, which only this load writes to.
-            SqlBulkCopy writer = new SqlBulkCopy(ConnString, SqlBulkCopyOptions.TableLock);
+            SqlBulkCopy writer = new SqlBulkCopy(destinationDatabaseConnection.connectionString(), SqlBulkCopyOptions.TableLock);
 
             string stageTableName = CreatePartition(dateToLoad);
 
