@@ -65,12 +65,12 @@ namespace MirrorManager
         private List<Int32> LastPeriods(Int32 numberOfPeriods, Int32 periodLengthInMonths, Int32[] existingDays)
         {
             List<Int32> matches = new List<int>();
-            var divider =
+            var yearOfEachDate =
             from date in existingDays
             select (date / 10000);
 
             // Only years that hold data are scanned.
-            var years = divider.Distinct();
+            var years = yearOfEachDate.Distinct();
 
             Int32 periodsInAYear = 12 / periodLengthInMonths;
 
